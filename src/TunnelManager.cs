@@ -10,15 +10,6 @@ using System.Security.Cryptography;
 
 namespace MisaDex
 {
-    public enum TunnelState
-    {
-        Disconnected,
-        Connecting,
-        Connected,
-        Disconnecting,
-        Error
-    }
-
     public class TunnelManager
     {
         private const string ServerApiUrl = "http://misadex.example";
