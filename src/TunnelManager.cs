@@ -12,7 +12,7 @@ namespace MisaDex
 {
     public class TunnelManager
     {
-        private const string ServerApiUrl = "http://misadex.example";
+        private static readonly string ServerApiUrl = Environment.GetEnvironmentVariable("MISADEX_SERVER_URL") ?? "http://misadex.example";
 
         private readonly HttpClient _httpClient;
         private readonly JavaScriptSerializer _serializer;
