@@ -364,7 +364,7 @@ namespace MisaDex
                 byte[] udpReady = new byte[4];
                 await ReadExactAsync(remoteStream, udpReady, 4, ct);
 
-                localUdp = new UdpClient();
+                localUdp = new UdpClient(new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, 0));
                 var localEndPoint = new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, localPort);
                 SemaphoreSlim sendLock = new SemaphoreSlim(1, 1);
                 System.Net.IPEndPoint lastRemoteSender = null;
