@@ -382,7 +382,7 @@ namespace MisaDex
                                 byte[] addrBytes = remoteEP.Address.GetAddressBytes();
                                 if (addrBytes.Length == 4)
                                 {
-                                    byte[] header = new byte[1 + 1 + 1 + 4 + 2 + 2];
+                                    byte[] header = new byte[1 + 4 + 4 + 2 + 2];
                                     header[0] = 12;
                                     header[1] = 0x00;
                                     header[2] = 0x00;
