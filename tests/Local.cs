@@ -71,6 +71,15 @@ namespace MisaDex.Tests
             }
         });
 
+        public static string UdpVisit(UdpClient visitor, string host, int port, string text)
+        {
+            visitor.Client.ReceiveTimeout = 10000;
+            var data = Encoding.UTF8.GetBytes(text);
+            visitor.Send(data, data.Length, host, port);
+            IPEndPoint from = null;
+            return Encoding.UTF8.GetString(visitor.Receive(ref from));
+        }
+
         public static async Task WaitUntil(Func<bool> condition, int seconds = 10)
         {
             for (var end = DateTime.Now.AddSeconds(seconds); !condition() && DateTime.Now < end; ) await Task.Delay(50);

@@ -1,4 +1,7 @@
 using System;
+using System.Collections.Concurrent;
+using System.Linq;
+using System.Net;
 using System.Net.Sockets;
 using System.Threading.Tasks;
 using Xunit;
@@ -52,6 +55,54 @@ namespace MisaDex.Tests
             Assert.Contains("unknown client_id or wrong token", error.Message);
             await Local.WaitUntil(() => manager.State == TunnelState.Disconnected);
             Assert.Equal(TunnelState.Disconnected, manager.State);
+        }
+
+        [Fact]
+        public async Task UdpTunnelCarriesEachDatagramAndItsEcho()
+        {
+            int localPort = Local.StartEcho();
+            var manager = new TunnelManager();
+            var session = await manager.ConnectAsync(localPort, "udp", null, null);
+
+            using (var visitor = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+            {
+                Assert.Equal("first datagram", Local.UdpVisit(visitor, session.server_host, session.remote_port, "first datagram"));
+                Assert.Equal("second datagram", Local.UdpVisit(visitor, session.server_host, session.remote_port, "second datagram"));
+            }
+            await manager.DisconnectAsync(true);
+        }
+
+        [Fact]
+        public async Task BothCarriesTcpAndUdpOnOnePublicPort()
+        {
+            int localPort = Local.StartEcho();
+            var manager = new TunnelManager();
+            var session = await manager.ConnectAsync(localPort, "both", null, null);
+
+            Assert.Equal("tcp visitor", await Local.TcpVisitAsync(session.server_host, session.remote_port, "tcp visitor"));
+            using (var visitor = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+            {
+                Assert.Equal("udp visitor", Local.UdpVisit(visitor, session.server_host, session.remote_port, "udp visitor"));
+            }
+            await manager.DisconnectAsync(true);
+        }
+    }
+
+    // A class of its own, so that its minute runs beside the other tests.
+    public class HeartbeatTests
+    {
+        [Fact]
+        public async Task ServerAcknowledgesTheFirstHeartbeat()
+        {
+            Local.StartStub();
+            var logs = new ConcurrentQueue<string>();
+            var manager = new TunnelManager();
+            manager.OnLog += logs.Enqueue;
+            await manager.ConnectAsync(8080, "tcp", null, null);
+
+            await Local.WaitUntil(() => logs.Any(line => line.EndsWith("heartbeat acknowledged by server")), 75);
+            await manager.DisconnectAsync(true);
+            Assert.Contains(logs, line => line.EndsWith("heartbeat acknowledged by server"));
         }
     }
 }
