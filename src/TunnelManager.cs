@@ -153,9 +153,11 @@ namespace MisaDex
             while (!ct.IsCancellationRequested)
             {
                 TcpClient controlClient = null;
+                CancellationTokenRegistration closeOnCancel = default(CancellationTokenRegistration);
                 try
                 {
                     controlClient = new TcpClient();
+                    closeOnCancel = ct.Register(controlClient.Close); // a pending read ignores ct
                     controlClient.NoDelay = true;
                     await controlClient.ConnectAsync(host, controlPort);
                     controlClient.NoDelay = true;
@@ -250,6 +252,7 @@ namespace MisaDex
                 }
                 finally
                 {
+                    closeOnCancel.Dispose();
                     if (controlClient != null)
                     {
                         try { controlClient.Close(); } catch { }
@@ -274,10 +277,12 @@ namespace MisaDex
         {
             TcpClient remoteClient = null;
             TcpClient targetClient = null;
+            CancellationTokenRegistration closeOnCancel = default(CancellationTokenRegistration);
 
             try
             {
                 remoteClient = new TcpClient();
+                closeOnCancel = ct.Register(remoteClient.Close); // a pending read ignores ct
                 remoteClient.NoDelay = true;
                 await remoteClient.ConnectAsync(host, controlPort);
                 remoteClient.NoDelay = true;
@@ -326,6 +331,7 @@ namespace MisaDex
             }
             finally
             {
+                closeOnCancel.Dispose();
                 if (targetClient != null)
                 {
                     try { targetClient.Close(); } catch { }
@@ -341,10 +347,12 @@ namespace MisaDex
         {
             TcpClient remoteClient = null;
             UdpClient localUdp = null;
+            CancellationTokenRegistration closeOnCancel = default(CancellationTokenRegistration);
 
             try
             {
                 remoteClient = new TcpClient();
+                closeOnCancel = ct.Register(remoteClient.Close); // a pending read ignores ct
                 remoteClient.NoDelay = true;
                 await remoteClient.ConnectAsync(host, controlPort);
                 remoteClient.NoDelay = true;
@@ -445,6 +453,7 @@ namespace MisaDex
                     }
                 }
 
+                localUdp.Close(); // ends the local receive, which would otherwise wait forever
                 await recvFromTcpTask;
             }
             catch (OperationCanceledException)
@@ -455,6 +464,7 @@ namespace MisaDex
             }
             finally
             {
+                closeOnCancel.Dispose();
                 if (localUdp != null)
                 {
                     try { localUdp.Close(); } catch { }

@@ -80,6 +80,35 @@ namespace MisaDex.Tests
             return Encoding.UTF8.GetString(visitor.Receive(ref from));
         }
 
+        // Sends a datagram to the public port and returns the port that the tunnel's local UDP socket
+        // delivered it to the service from.
+        public static int UdpChannelPort(UdpClient visitor, UdpClient service, ConnectResponse session)
+        {
+            service.Client.ReceiveTimeout = 10000;
+            visitor.Send(new byte[] { 1 }, 1, session.server_host, session.remote_port);
+            IPEndPoint from = null;
+            service.Receive(ref from);
+            return from.Port;
+        }
+
+        // Mono's UdpClient binds with SO_REUSEADDR, so the check binds a socket that does not.
+        public static bool UdpPortIsFree(int port)
+        {
+            try
+            {
+                using (var socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
+                {
+                    socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, false);
+                    socket.Bind(new IPEndPoint(IPAddress.Loopback, port));
+                }
+                return true;
+            }
+            catch (SocketException)
+            {
+                return false;
+            }
+        }
+
         public static async Task WaitUntil(Func<bool> condition, int seconds = 10)
         {
             for (var end = DateTime.Now.AddSeconds(seconds); !condition() && DateTime.Now < end; ) await Task.Delay(50);

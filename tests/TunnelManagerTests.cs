@@ -40,6 +40,23 @@ namespace MisaDex.Tests
         }
 
         [Fact]
+        public async Task StoppingWithoutAReleaseEndsAnOpenTcpVisit()
+        {
+            int localPort = Local.StartEcho();
+            var manager = new TunnelManager();
+            var session = await manager.ConnectAsync(localPort, "tcp", null, null);
+            using (var visitor = new TcpClient(session.server_host, session.remote_port))
+            {
+                var stream = visitor.GetStream();
+                stream.ReadTimeout = 10000;
+                stream.Write(new byte[] { 7 }, 0, 1);
+                Assert.Equal(7, stream.ReadByte());
+                await manager.DisconnectAsync(false);
+                Assert.Equal(-1, stream.ReadByte());
+            }
+        }
+
+        [Fact]
         public async Task AccountKeepsItsPortAndAWrongTokenIsRefused()
         {
             var manager = new TunnelManager();
@@ -70,6 +87,37 @@ namespace MisaDex.Tests
                 Assert.Equal("second datagram", Local.UdpVisit(visitor, session.server_host, session.remote_port, "second datagram"));
             }
             await manager.DisconnectAsync(true);
+        }
+
+        [Fact]
+        public async Task UdpDataChannelFreesItsLocalSocketWhenTheServerClosesItOrTheTunnelStops()
+        {
+            var manager = new TunnelManager();
+            using (var service = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+            using (var visitor = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+            {
+                int servicePort = ((IPEndPoint)service.Client.LocalEndPoint).Port;
+                var session = await manager.ConnectAsync(servicePort, "udp", null, null);
+
+                // the server closes the data channel (a release from elsewhere) while the tunnel stays up
+                int channelPort = Local.UdpChannelPort(visitor, service, session);
+                using (var web = new WebClient())
+                {
+                    await web.UploadStringTaskAsync(Environment.GetEnvironmentVariable("MISADEX_SERVER_URL") + "/api/release",
+                        $"{{\"client_id\":\"{session.client_id}\",\"token\":\"{session.token}\"}}");
+                }
+                await Local.WaitUntil(() => Local.UdpPortIsFree(channelPort));
+                Assert.True(Local.UdpPortIsFree(channelPort));
+                Assert.Equal(TunnelState.Connected, manager.State);
+
+                // the tunnel stops without a release while the data channel waits for the server
+                await manager.DisconnectAsync(false);
+                session = await manager.ConnectAsync(servicePort, "udp", session.client_id, session.token);
+                channelPort = Local.UdpChannelPort(visitor, service, session);
+                await manager.DisconnectAsync(false);
+                await Local.WaitUntil(() => Local.UdpPortIsFree(channelPort));
+                Assert.True(Local.UdpPortIsFree(channelPort));
+            }
         }
 
         [Fact]
