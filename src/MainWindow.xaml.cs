@@ -346,7 +346,8 @@ namespace MisaDex
         /// <summary>
         /// Cancels the close and hides to the tray only when the tray option is ticked and no
         /// explicit exit is under way. Any other close disposes the tray icon and disconnects the
-        /// tunnel.
+        /// tunnel; a close that no exit path started (Alt+F4, say) is held until the disconnect
+        /// completes, then shuts down as the exit paths do.
         /// </summary>
         private async void MainWindow_Closing(object sender, System.ComponentModel.CancelEventArgs e)
         {
@@ -358,8 +359,11 @@ namespace MisaDex
             }
             else
             {
+                e.Cancel = !_isExplicitExit;
+                _isExplicitExit = true;
                 if (_notifyIcon != null) { _notifyIcon.Visible = false; _notifyIcon.Dispose(); }
                 await _tunnelManager.DisconnectAsync(true);
+                if (e.Cancel) System.Windows.Application.Current.Shutdown();
             }
         }
         #endregion
