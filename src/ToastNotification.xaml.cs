@@ -85,6 +85,8 @@ namespace MisaDex
 
         private void ToastNotification_MouseDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {
+            // Dismiss drops the timer, so a second press during the fade-out does nothing.
+            if (_closeTimer == null) return;
             if (_onClick != null) _onClick();
             Dismiss();
         }
